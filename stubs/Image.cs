@@ -180,7 +180,7 @@ namespace CnVisXDotNet
 
         public HImage PaintRegion(HRegion region, HTuple grayval, string type)
         {
-            HashSet<long> s = Union(region.Regions ?? new List<HashSet<long>>());
+            HashSet<long> s = Union(region.All);
             return Per((ch, i) => s.Contains(K(i / Width, i % Width)) ? (byte)grayval.D : ch[i]);
         }
 

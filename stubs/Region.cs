@@ -20,6 +20,8 @@ namespace CnVisXDotNet
 
         public int CountObj() => Regions == null ? 0 : Regions.Count;
 
+        internal IEnumerable<HashSet<long>> All => Regions ?? new List<HashSet<long>>();
+
         internal void Set(IEnumerable<HashSet<long>> regions)
         {
             Regions = regions.ToList();
@@ -127,7 +129,7 @@ namespace CnVisXDotNet
 
         public HRegion Clone() => Each(r => new HashSet<long>(r));
 
-        public HRegion ConcatObj(HRegion other) => new HRegion((Regions ?? new List<HashSet<long>>()).Concat(other.Regions ?? new List<HashSet<long>>()));
+        public HRegion ConcatObj(HRegion other) => new HRegion(All.Concat(other.All));
 
         public HRegion SelectObj(int index) => Op(rs => new[] { rs[index - 1] });
 
@@ -139,11 +141,11 @@ namespace CnVisXDotNet
 
         public HRegion Union1() => Op(rs => new[] { Union(rs) });
 
-        public HRegion Union2(HRegion other) => Op(rs => new[] { Union(rs.Concat(other.Regions ?? new List<HashSet<long>>())) });
+        public HRegion Union2(HRegion other) => Op(rs => new[] { Union(rs.Concat(other.All)) });
 
         public HRegion Intersection(HRegion other)
         {
-            HashSet<long> o = Union(other.Regions ?? new List<HashSet<long>>());
+            HashSet<long> o = Union(other.All);
             return Each(r => new HashSet<long>(r.Where(o.Contains)));
         }
 
@@ -274,7 +276,7 @@ namespace CnVisXDotNet
             column1 = new HTuple();
             row2 = new HTuple();
             column2 = new HTuple();
-            foreach (HashSet<long> r in Regions ?? new List<HashSet<long>>())
+            foreach (HashSet<long> r in All)
             {
                 int[] b = Box(r);
                 row1.Append(b[0]);
@@ -295,7 +297,7 @@ namespace CnVisXDotNet
             phi = new HTuple();
             length1 = new HTuple();
             length2 = new HTuple();
-            foreach (HashSet<long> r in Regions ?? new List<HashSet<long>>())
+            foreach (HashSet<long> r in All)
             {
                 double mr = r.Average(k => (double)Row(k)), mc = r.Average(k => (double)Col(k));
                 double srr = r.Sum(k => (Row(k) - mr) * (Row(k) - mr)), scc = r.Sum(k => (Col(k) - mc) * (Col(k) - mc));
@@ -317,7 +319,7 @@ namespace CnVisXDotNet
             get
             {
                 var t = new HTuple();
-                foreach (HashSet<long> r in Regions ?? new List<HashSet<long>>())
+                foreach (HashSet<long> r in All)
                 {
                     t.Append(r.Count);
                 }

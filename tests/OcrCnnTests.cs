@@ -124,6 +124,7 @@ public class OcrCnnTests : IDisposable
         Assert.Equal(2, f.Get("Scores").Length);
         Assert.Equal((1, 0), (f.Get("IsOK").I, f.Get("IsNG").I));
         Assert.Contains("IO: 所有ID已确认", f.Told);
+        Assert.StartsWith("IO: Send:0000000000,", Send(f));
         Assert.Contains(f.Told, t => t.StartsWith("Draw: Display green"));
         Assert.Contains("Draw: WriteString 118,168 15", f.Told);
         Assert.True(f.Objects.ContainsKey("SegmentRegion") && f.Objects.ContainsKey("FirstRegion") && f.Objects.ContainsKey("DisplayRegion"));
