@@ -30,7 +30,7 @@ namespace CnVisXDotNet
         /// <summary>
         /// A new image of this size and domain whose every channel is computed pixel by pixel.
         /// </summary>
-        HImage Per(Func<byte[], int, byte> f, HashSet<long> domain = null) => new HImage(Width, Height, Channels.Select(ch => Enumerable.Range(0, ch.Length).Select(i => f(ch, i)).ToArray()).ToArray(), domain ?? Domain);
+        HImage Per(Func<byte[], int, byte> f) => new HImage(Width, Height, Channels.Select(ch => Enumerable.Range(0, ch.Length).Select(i => f(ch, i)).ToArray()).ToArray(), Domain);
 
         public int CountChannels() => Channels.Length;
 

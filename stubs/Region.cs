@@ -216,11 +216,7 @@ namespace CnVisXDotNet
             return r.Count == 0 ? r : Rect(b[0], b[1], b[2], b[3]);
         });
 
-        static double Feature(HashSet<long> r, string feature)
-        {
-            int[] b = Box(r);
-            return feature == "area" ? r.Count : r.Count == 0 ? 0 : b[2] - b[0] + 1;
-        }
+        static double Feature(HashSet<long> r, string feature) => feature == "area" ? r.Count : r.Count == 0 ? 0 : Box(r)[2] - Box(r)[0] + 1;
 
         /// <summary>
         /// Keeps the regions whose "area" or "height" lies in min..max.

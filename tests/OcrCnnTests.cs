@@ -39,10 +39,17 @@ public class OcrCnnTests : IDisposable
     /// </summary>
     static HImage Digits(string magic = "P5", Func<byte[], IEnumerable<byte>> f = null)
     {
-        byte[] grey = File.ReadAllBytes(Path.Combine(Dir, "digits.pgm")).Skip(14).ToArray();
+        string digits = Path.Combine(Dir, "digits.pgm");
+        if (f == null)
+        {
+            return Finder.ReadImage(digits);
+        }
+        byte[] grey = File.ReadAllBytes(digits).Skip(14).ToArray();
         string path = Path.GetTempFileName();
-        File.WriteAllBytes(path, Encoding.ASCII.GetBytes(magic + "\n220 90\n255\n").Concat(f == null ? grey : f(grey)).ToArray());
-        return Finder.ReadImage(path);
+        File.WriteAllBytes(path, Encoding.ASCII.GetBytes(magic + "\n220 90\n255\n").Concat(f(grey)).ToArray());
+        HImage image = Finder.ReadImage(path);
+        File.Delete(path);
+        return image;
     }
 
     Finder Add(HImage image, params double[] roi)
