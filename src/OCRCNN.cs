@@ -958,6 +958,8 @@ namespace CnVisNetTool
                     {
                         throw new CnVisXException("当前位置有产品");
                     }
+                    cv.SetParameter("IsOK", (HTuple)1);
+                    cv.SetParameter("IsNG", (HTuple)0);
                     return true;
                 }
                 catch (CnVisXException e)

@@ -249,7 +249,7 @@ public class OcrCnnTests : IDisposable
         Finder full = Add(Digits(), Roi15);
         Set("OCROpen=否");
         Assert.Equal(new[] { true, false }, Run());
-        Assert.Equal((0, 1), (empty.Get("IsOK").I, empty.Get("IsNG").I));
+        Assert.Equal((1, 0, 0, 1), (empty.Get("IsOK").I, empty.Get("IsNG").I, full.Get("IsOK").I, full.Get("IsNG").I));
         Assert.DoesNotContain(empty.Told, t => t.StartsWith("Error"));
         Assert.Contains("Error 有无检测: 当前位置有产品 (0)", full.Told);
         Assert.Contains("Draw: Display red fill 1 region(s), area 7373", full.Told);
