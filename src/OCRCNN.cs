@@ -4,8 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Linq.Expressions;
-using System.Runtime.Remoting.Lifetime;
 
 namespace CnVisNetTool
 {
@@ -395,9 +393,7 @@ namespace CnVisNetTool
         {
             string a = GetHandleCIID(cid, iid);
             object b = base[a];
-            Dictionary<int, FriendData> c = new Dictionary<int, FriendData>
-            {
-            };
+            Dictionary<int, FriendData> c = new Dictionary<int, FriendData>();
 
             if (b == null)
             {
@@ -417,9 +413,7 @@ namespace CnVisNetTool
         Dictionary<int, FriendData> GetHandleByIndex(CnVisOperator op)
         {
             object a = base[GetHandleKey(op)];
-            Dictionary<int, FriendData> b = new Dictionary<int, FriendData>
-            {
-            };
+            Dictionary<int, FriendData> b = new Dictionary<int, FriendData>();
 
             if (a == null)
             {
@@ -444,7 +438,7 @@ namespace CnVisNetTool
 
             int b = GetInspectionID(op);
             HTuple c = op.GetParameter("InputWord");
-            HTuple d = (HTuple)("");
+            HTuple d = "";
             // A numeric InputWord is turned into text, so that a value such as 15 still compares
             // as the string "15".
             if (c.Type == HTupleType.INTEGER || c.Type == HTupleType.LONG)
@@ -480,7 +474,6 @@ namespace CnVisNetTool
         {
             Dictionary<int, FriendData> a = GetHandleByIndex(op);
 
-            FriendData b = new FriendData();
             int c = GetInspectionID(op);
             if (!a.ContainsKey(c))
             {
@@ -726,10 +719,7 @@ namespace CnVisNetTool
                     string a = (string)b.GetParameter("HandleName");
                     if (base[a] == null)
                     {
-                        HTuple c = (HTuple)System.IntPtr.Zero;
-
-
-                        HOperatorSet.ReadOcrClassCnn((HTuple)(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ocr", (string)b.GetParameter("CNNFilePath"))), out c);
+                        HOperatorSet.ReadOcrClassCnn(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ocr", (string)b.GetParameter("CNNFilePath")), out HTuple c);
                         base[a] = c;
 
 
@@ -880,8 +870,8 @@ namespace CnVisNetTool
                     cv.ClearParameterObj("SegmentRegion");
                     cv.ClearParameterObj("SegmentImage");
 
-                    cv.SetParameter("IsOK", (HTuple)0);
-                    cv.SetParameter("IsNG", (HTuple)1);
+                    cv.SetParameter("IsOK", 0);
+                    cv.SetParameter("IsNG", 1);
 
 
                     HRegion rgOcrRegion = cv.RegionFromParameter("BlobRegion");
@@ -958,8 +948,8 @@ namespace CnVisNetTool
                     {
                         throw new CnVisXException("当前位置有产品");
                     }
-                    cv.SetParameter("IsOK", (HTuple)1);
-                    cv.SetParameter("IsNG", (HTuple)0);
+                    cv.SetParameter("IsOK", 1);
+                    cv.SetParameter("IsNG", 0);
                     return true;
                 }
                 catch (CnVisXException e)
@@ -996,7 +986,6 @@ namespace CnVisNetTool
             bool finalValue = false;
             using (CnVisOperator op = new CnVisOperator(finder))
             {
-                int inspectionID = GetInspectionID(op);
 
 
                 // Edge flag on inputs 1 and 4: the report is shown once per rising signal, and it
@@ -1007,7 +996,6 @@ namespace CnVisNetTool
 
                     if (op.IsRunning())
                     {
-                        ulong imgIndex = op.GetCurrentImageIndex();
                         if (op.Input(1) || op.Input(4))
                         {
                             if (_isReceive)
@@ -1247,8 +1235,8 @@ namespace CnVisNetTool
                     op.ClearParameterObj("SegmentRegion");
                     op.ClearParameterObj("SegmentImage");
 
-                    op.SetParameter("IsOK", (HTuple)0);
-                    op.SetParameter("IsNG", (HTuple)1);
+                    op.SetParameter("IsOK", 0);
+                    op.SetParameter("IsNG", 1);
 
 
                     HRegion rgOcrRegion = op.GetCurrentROI();
@@ -1311,10 +1299,7 @@ namespace CnVisNetTool
                     }
                     // The ROI centre and angle are moved by the model pose when one is given. If
                     // that fails, the raw ROI pose is used.
-                    op.GetROIProperty2(out double x, out double y, out double rad, out double length11, out double length22);
-                    double row1a = x;
-                    double column1a = y;
-                    double rad1 = rad;
+                    op.GetROIProperty2(out double row1a, out double column1a, out double rad1, out double length11, out double length22);
                     try
                     {
                         double y0 = (double)op.GetParameter("ModelRow").TupleReal();
@@ -1398,8 +1383,8 @@ namespace CnVisNetTool
                             bool blobRes = BlobResult(op);
                             if (blobRes)
                             {
-                                op.SetParameter("IsOK", (HTuple)(blobRes ? 1 : 0));
-                                op.SetParameter("IsNG", (HTuple)(blobRes ? 0 : 1));
+                                op.SetParameter("IsOK", blobRes ? 1 : 0);
+                                op.SetParameter("IsNG", blobRes ? 0 : 1);
                                 return blobRes;
                             }
 
@@ -1614,8 +1599,8 @@ namespace CnVisNetTool
 
 
 
-                    op.SetParameter("IsOK", (HTuple)(finalOK ? 1 : 0));
-                    op.SetParameter("IsNG", (HTuple)(finalOK ? 0 : 1));
+                    op.SetParameter("IsOK", finalOK ? 1 : 0);
+                    op.SetParameter("IsNG", finalOK ? 0 : 1);
 
                     op.SetParameter("Classes", d);
                     op.SetParameter("Scores", c);
