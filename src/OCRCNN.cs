@@ -933,18 +933,17 @@ namespace CnVisNetTool
 
 
 
-                    // Despite its name, this flag is true when no qualifying region was found.
-                    bool hasChar = rgSegment.Key == IntPtr.Zero || rgSegment.CountObj() == 0 || rgSegment.Area == 0;
+                    bool isEmpty = rgSegment.Key == IntPtr.Zero || rgSegment.CountObj() == 0 || rgSegment.Area == 0;
                     using (new LockCamera(cv))
                     {
-                        if ((string)IsDisplay != cv.R("否") && !hasChar)
+                        if ((string)IsDisplay != cv.R("否") && !isEmpty)
                         {
                             cv.Display(rgOcrRegion, true, "red");
                         }
                     }
 
 
-                    if (!hasChar)
+                    if (!isEmpty)
                     {
                         throw new CnVisXException("当前位置有产品");
                     }
@@ -1043,9 +1042,9 @@ namespace CnVisNetTool
                             // is on and all other members of the ID are already settled. Otherwise
                             // the failure is recorded and the method still returns true, so that
                             // another member can satisfy the ID.
-                            bool el = op.NextParameterFinder() == IntPtr.Zero;
-                            bool er = (string)op.GetParameter("IsErrorReport") == op.R("是");
-                            if (el && er && IsCheckedNotThis(op))
+                            bool isLastFinder = op.NextParameterFinder() == IntPtr.Zero;
+                            bool isErrorReport = (string)op.GetParameter("IsErrorReport") == op.R("是");
+                            if (isLastFinder && isErrorReport && IsCheckedNotThis(op))
                             {
 
                                 DisplayError(op, deg, false);
@@ -1088,25 +1087,25 @@ namespace CnVisNetTool
         /// </summary>
         HRegion SelecWidthShape(HRegion region, double mm, double edge)
         {
-            HRegion a = new HRegion();
-            a.GenEmptyObj();
+            HRegion slices = new HRegion();
+            slices.GenEmptyObj();
             region = region.Union1();
-            HTuple r1, c1, c2, r2;
-            region.SmallestRectangle1(out r1, out c1, out c2, out r2);
+            HTuple row1, column1, row2, column2;
+            region.SmallestRectangle1(out row1, out column1, out row2, out column2);
 
-            HTuple c = c2 > r1 ? r1 : c2;
-            HTuple r = r2 > c1 ? c1 : r2;
-            HTuple ra = (r2 - c1).TupleAbs() + edge;
-            HTuple ca = (c2 - r1).TupleAbs();
-            int num = Convert.ToInt32(Math.Round((double)(ra / mm)));
+            HTuple top = row2 > row1 ? row1 : row2;
+            HTuple left = column2 > column1 ? column1 : column2;
+            HTuple width = (column2 - column1).TupleAbs() + edge;
+            HTuple height = (row2 - row1).TupleAbs();
+            int num = Convert.ToInt32(Math.Round((double)(width / mm)));
             for (int i = 0; i < num; i++)
             {
-                HRegion b = new HRegion();
-                HTuple rs = r - edge / 2 + i * mm;
-                b.GenRectangle1(c, rs, c + ca, rs + mm);
-                a = a.ConcatObj(b);
+                HRegion slice = new HRegion();
+                HTuple sliceColumn = left - edge / 2 + i * mm;
+                slice.GenRectangle1(top, sliceColumn, top + height, sliceColumn + mm);
+                slices = slices.ConcatObj(slice);
             }
-            return a;
+            return slices;
 
 
         }
@@ -1142,17 +1141,16 @@ namespace CnVisNetTool
                 HRegion rgSegment = new HRegion(op.GetParameterObj("SegmentRegion"));
                 HRegion rgDisplay = new HRegion(op.GetParameterObj("DisplayRegion"));
                 HTuple IsDisplay = op.GetParameter("IsDisplay");
-                // True when display is enabled. It does not mean errors are hidden.
-                bool hideError = (string)IsDisplay != op.R("否");
+                bool isDisplayOn = (string)IsDisplay != op.R("否");
                 bool isDouble = (string)op.GetParameter("IsDouble") == op.R("是");
 
-                bool next = op.NextParameterFinder() == IntPtr.Zero;
+                bool isLastFinder = op.NextParameterFinder() == IntPtr.Zero;
 
 
                 bool needDisplay = (isDouble && deg == 180) || (!isDouble && deg == 0);
 
-                bool needDisplayNG = next && !isOK && needDisplay;
-                if ((isOK || needDisplayNG) && hideError)
+                bool needDisplayNG = isLastFinder && !isOK && needDisplay;
+                if ((isOK || needDisplayNG) && isDisplayOn)
                 {
                     using (new LockCamera(op))
                     {
@@ -1332,7 +1330,7 @@ namespace CnVisNetTool
                     excludeRegion = excludeRegion.Connection().SelectShapeStd("max_area", 10);
                     HRegion regionIntersection = roatROI.Intersection(excludeRegion.FillUp());
                     roatImage = roatImage.ReduceDomain(regionIntersection);
-                    double blobResult = 0;
+                    double hue = 0;
                     double colorMax = (double)op.GetParameter("ColorMax").TupleNumber().TupleReal();
                     double colorMin = (double)op.GetParameter("ColorMin").TupleNumber().TupleReal();
                     string colorRelation = (string)op.GetParameter("ColorRelation");
@@ -1349,32 +1347,32 @@ namespace CnVisNetTool
                         oriImg = oriImg.ReduceDomain(colorRegion);
 
 
-                        HImage oriImage1 = oriImg.Decompose3(out HImage image, out HImage image1);
-                        oriImage1 = oriImage1.TransFromRgb(image, image1, out HImage image2, out HImage image3, "hsv");
+                        HImage red = oriImg.Decompose3(out HImage green, out HImage blue);
+                        HImage hueImage = red.TransFromRgb(green, blue, out HImage saturation, out HImage value, "hsv");
 
 
                         long colorArea = Convert.ToInt64(colorRegion.Area.L * 0.5);
 
 
 
-                        HRegion colorDetectRegion = image2.Threshold(80, 255);
+                        HRegion colorDetectRegion = saturation.Threshold(80, 255);
 
                         if (!colorDetectRegion.IsInitialized() || colorDetectRegion.Key == IntPtr.Zero || colorDetectRegion.Area.L < colorArea)
                         {
-                            blobResult = 0;
+                            hue = 0;
 
                         }
                         else
                         {
-                            blobResult = (double)colorDetectRegion.GrayFeatures(oriImage1, "mean");
+                            hue = (double)colorDetectRegion.GrayFeatures(hueImage, "mean");
 
 
 
                         }
-                        op.SetParameter("Color", blobResult);
+                        op.SetParameter("Color", hue);
                         // Colour passes when ColorMin <= hue < ColorMax. With both at 0 it never
                         // passes.
-                        colorSuccess = blobResult < colorMax && blobResult >= colorMin;
+                        colorSuccess = hue < colorMax && hue >= colorMin;
                         bool isColorOR = colorRelation == op.R("或");
                         // With the OR relation, a passing colour plus a present blob passes
                         // immediately, without OCR.
@@ -1405,9 +1403,9 @@ namespace CnVisNetTool
 
 
 
-                    // True for the white-text option. The image is then inverted so that the
-                    // "dark" dynamic threshold picks up characters in both polarities.
-                    bool isBlack = (string)op.GetParameter("Polarity") == op.R("白字体");
+                    // For white text the image is inverted, so that the "dark" dynamic threshold
+                    // picks up characters in both polarities.
+                    bool isWhiteText = (string)op.GetParameter("Polarity") == op.R("白字体");
 
 
 
@@ -1436,11 +1434,11 @@ namespace CnVisNetTool
                     {
                         roatImage0 = roatImage0.GrayRangeRect((int)processHeightRegion, (int)processWidthRegion);
                     }
-                    if (isBlack)
+                    if (isWhiteText)
                     {
                         roatImage = roatImage.InvertImage();
                     }
-                    if (isBlack)
+                    if (isWhiteText)
                     {
                         roatImage0 = roatImage0.InvertImage();
                     }
