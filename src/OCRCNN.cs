@@ -40,9 +40,9 @@ namespace CnVisNetTool
         /// </summary>
         public void Init(nint builder)
         {
-            using (CnVisToolBuilder a = new CnVisToolBuilder(builder))
+            using (CnVisToolBuilder toolBuilder = new CnVisToolBuilder(builder))
             {
-                a
+                toolBuilder
                 .AddNewParameterInfo(false, false, 0.0, "定位位置行值", "ModelRow", "double", "定位位置行值")
                 .AddNewParameterInfo(false, false, 0.0, "定位位置列值", "ModelColumn", "double", "定位位置列值")
                 .AddNewParameterInfo(false, false, 0.0, "定位位置角度", "ModelAngle", "double", "定位位置角度")
@@ -209,9 +209,9 @@ namespace CnVisNetTool
         /// </summary>
         string GetHandleKey(CnVisOperator op)
         {
-            string a = op.GetCurrentImageIndex().ToString();
-            string b = op.GetCurrentCameraIndex().ToString();
-            return "OCRHANDLE" + b + "_" + a;
+            string imageIndex = op.GetCurrentImageIndex().ToString();
+            string cameraIndex = op.GetCurrentCameraIndex().ToString();
+            return "OCRHANDLE" + cameraIndex + "_" + imageIndex;
         }
         /// <summary>
         /// Builds the same key format as GetHandleKey, from explicit indices, so outside callers
@@ -219,9 +219,9 @@ namespace CnVisNetTool
         /// </summary>
         string GetHandleCIID(int cid, int iid)
         {
-            string a = iid.ToString();
-            string b = cid.ToString();
-            return "OCRHANDLE" + b + "_" + a;
+            string imageIndex = iid.ToString();
+            string cameraIndex = cid.ToString();
+            return "OCRHANDLE" + cameraIndex + "_" + imageIndex;
         }
         /// <summary>
         /// One inspection-ID group. Each registered operator pointer has one entry. The group
@@ -246,9 +246,9 @@ namespace CnVisNetTool
             /// </summary>
             public bool IsChecked()
             {
-                foreach (KeyValuePair<IntPtr, Friend> a in _friend)
+                foreach (KeyValuePair<IntPtr, Friend> entry in _friend)
                 {
-                    if (!a.Value.Checked)
+                    if (!entry.Value.Checked)
                     {
                         return false;
                     }
@@ -262,9 +262,9 @@ namespace CnVisNetTool
             public bool IsCheckedNotThis(IntPtr ptr)
             {
 
-                foreach (KeyValuePair<IntPtr, Friend> a in _friend)
+                foreach (KeyValuePair<IntPtr, Friend> entry in _friend)
                 {
-                    if (ptr != a.Value.Ptr && !a.Value.Checked)
+                    if (ptr != entry.Value.Ptr && !entry.Value.Checked)
                     {
                         return false;
                     }
@@ -277,9 +277,9 @@ namespace CnVisNetTool
             /// </summary>
             public bool GetResult()
             {
-                foreach (KeyValuePair<IntPtr, Friend> a in _friend)
+                foreach (KeyValuePair<IntPtr, Friend> entry in _friend)
                 {
-                    if (a.Value.Result)
+                    if (entry.Value.Result)
                     {
                         return true;
                     }
@@ -312,9 +312,9 @@ namespace CnVisNetTool
             }
             public void CheckAll()
             {
-                foreach (KeyValuePair<IntPtr, Friend> a in _friend)
+                foreach (KeyValuePair<IntPtr, Friend> entry in _friend)
                 {
-                    a.Value.Checked = true;
+                    entry.Value.Checked = true;
                 }
             }
             /// <summary>
@@ -323,10 +323,10 @@ namespace CnVisNetTool
             public void CheckAllOK()
             {
 
-                foreach (KeyValuePair<IntPtr, Friend> a in _friend)
+                foreach (KeyValuePair<IntPtr, Friend> entry in _friend)
                 {
-                    a.Value.Checked = true;
-                    a.Value.Result = true;
+                    entry.Value.Checked = true;
+                    entry.Value.Result = true;
                 }
             }
             /// <summary>
@@ -335,10 +335,10 @@ namespace CnVisNetTool
             /// </summary>
             public void UncheckAll()
             {
-                foreach (KeyValuePair<IntPtr, Friend> a in _friend)
+                foreach (KeyValuePair<IntPtr, Friend> entry in _friend)
                 {
-                    a.Value.Checked = false;
-                    a.Value.Result = false;
+                    entry.Value.Checked = false;
+                    entry.Value.Result = false;
                 }
 
                 _isBlob = false;
@@ -362,22 +362,22 @@ namespace CnVisNetTool
         /// </summary>
         bool NeedTrigger(CnVisOperator op)
         {
-            object a = base[GetHandleKeyRecheck(op)];
-            if (a == null)
+            object stored = base[GetHandleKeyRecheck(op)];
+            if (stored == null)
             {
                 return true;
             }
-            short[] b;
-            if (a is short[])
+            short[] recheck;
+            if (stored is short[])
             {
-                b = a as short[];
+                recheck = stored as short[];
             }
             else
             {
                 return true;
             }
-            int c = GetInspectionID(op);
-            if (c < 64 && b[c] != 0)
+            int inspectionID = GetInspectionID(op);
+            if (inspectionID < 64 && recheck[inspectionID] != 0)
             {
                 return true;
             }
@@ -391,41 +391,41 @@ namespace CnVisNetTool
         /// </summary>
         public Dictionary<int, FriendData> GetHandleByCIID(int cid, int iid)
         {
-            string a = GetHandleCIID(cid, iid);
-            object b = base[a];
-            Dictionary<int, FriendData> c = new Dictionary<int, FriendData>();
+            string key = GetHandleCIID(cid, iid);
+            object stored = base[key];
+            Dictionary<int, FriendData> groups = new Dictionary<int, FriendData>();
 
-            if (b == null)
+            if (stored == null)
             {
-                base[a] = c;
-                return c;
+                base[key] = groups;
+                return groups;
             }
-            if (!(b is Dictionary<int, FriendData>))
+            if (!(stored is Dictionary<int, FriendData>))
             {
-                base[a] = c;
-                return c;
+                base[key] = groups;
+                return groups;
             }
-            return b as Dictionary<int, FriendData>;
+            return stored as Dictionary<int, FriendData>;
         }
         /// <summary>
         /// Same lazy creation as GetHandleByCIID, for the current operator's camera and image.
         /// </summary>
         Dictionary<int, FriendData> GetHandleByIndex(CnVisOperator op)
         {
-            object a = base[GetHandleKey(op)];
-            Dictionary<int, FriendData> b = new Dictionary<int, FriendData>();
+            object stored = base[GetHandleKey(op)];
+            Dictionary<int, FriendData> groups = new Dictionary<int, FriendData>();
 
-            if (a == null)
+            if (stored == null)
             {
-                base[GetHandleKey(op)] = b;
-                return b;
+                base[GetHandleKey(op)] = groups;
+                return groups;
             }
-            if (!(a is Dictionary<int, FriendData>))
+            if (!(stored is Dictionary<int, FriendData>))
             {
-                base[GetHandleKey(op)] = b;
-                return b;
+                base[GetHandleKey(op)] = groups;
+                return groups;
             }
-            return a as Dictionary<int, FriendData>;
+            return stored as Dictionary<int, FriendData>;
 
         }
         /// <summary>
@@ -434,36 +434,36 @@ namespace CnVisNetTool
         /// </summary>
         void AddThis(CnVisOperator op)
         {
-            Dictionary<int, FriendData> a = GetHandleByIndex(op);
+            Dictionary<int, FriendData> groups = GetHandleByIndex(op);
 
-            int b = GetInspectionID(op);
-            HTuple c = op.GetParameter("InputWord");
-            HTuple d = "";
+            int inspectionID = GetInspectionID(op);
+            HTuple inputWord = op.GetParameter("InputWord");
+            HTuple inputWords = "";
             // A numeric InputWord is turned into text, so that a value such as 15 still compares
             // as the string "15".
-            if (c.Type == HTupleType.INTEGER || c.Type == HTupleType.LONG)
+            if (inputWord.Type == HTupleType.INTEGER || inputWord.Type == HTupleType.LONG)
             {
-                d = c.TupleString("d");
+                inputWords = inputWord.TupleString("d");
             }
-            else if (c.Type == HTupleType.DOUBLE)
+            else if (inputWord.Type == HTupleType.DOUBLE)
             {
-                d = c.TupleString("f");
+                inputWords = inputWord.TupleString("f");
 
 
             }
             else
             {
-                d = c;
+                inputWords = inputWord;
             }
-            if (!a.ContainsKey(b))
+            if (!groups.ContainsKey(inspectionID))
             {
-                FriendData e = new FriendData();
-                e.Word = d.S;
-                a.Add(b, e);
+                FriendData group = new FriendData();
+                group.Word = inputWords.S;
+                groups.Add(inspectionID, group);
 
 
             }
-            a[b].EnsureContain(op.Ptr);
+            groups[inspectionID].EnsureContain(op.Ptr);
         }
 
         /// <summary>
@@ -472,14 +472,14 @@ namespace CnVisNetTool
         /// </summary>
         FriendData GetFriend(CnVisOperator op)
         {
-            Dictionary<int, FriendData> a = GetHandleByIndex(op);
+            Dictionary<int, FriendData> groups = GetHandleByIndex(op);
 
-            int c = GetInspectionID(op);
-            if (!a.ContainsKey(c))
+            int inspectionID = GetInspectionID(op);
+            if (!groups.ContainsKey(inspectionID))
             {
                 return null;
             }
-            return a[c];
+            return groups[inspectionID];
 
         }
         /// <summary>
@@ -488,12 +488,12 @@ namespace CnVisNetTool
         /// </summary>
         void CheckThis(CnVisOperator op, bool result)
         {
-            FriendData a = GetFriend(op);
-            if (a == null)
+            FriendData group = GetFriend(op);
+            if (group == null)
             {
                 return;
             }
-            a.CheckThis(op.Ptr, result);
+            group.CheckThis(op.Ptr, result);
 
             if (AllChecked(op))
             {
@@ -505,30 +505,30 @@ namespace CnVisNetTool
         }
         bool IsChecked(CnVisOperator op)
         {
-            FriendData a = GetFriend(op);
-            if (a == null)
+            FriendData group = GetFriend(op);
+            if (group == null)
             {
                 return false;
             }
-            return a.IsChecked();
+            return group.IsChecked();
         }
         bool IsCheckedNotThis(CnVisOperator op)
         {
-            FriendData a = GetFriend(op);
-            if (a == null)
+            FriendData group = GetFriend(op);
+            if (group == null)
             {
                 return false;
             }
-            return a.IsCheckedNotThis(op.Ptr);
+            return group.IsCheckedNotThis(op.Ptr);
         }
         bool CheckResult(CnVisOperator op)
         {
-            FriendData a = GetFriend(op);
-            if (a == null)
+            FriendData group = GetFriend(op);
+            if (group == null)
             {
                 return false;
             }
-            return a.GetResult();
+            return group.GetResult();
         }
         /// <summary>
         /// Marks a whole ID group as passed by number, then runs the same all-settled check as
@@ -536,14 +536,14 @@ namespace CnVisNetTool
         /// </summary>
         void CheckIdAllOK(CnVisOperator op, int id)
         {
-            Dictionary<int, FriendData> a = GetHandleByIndex(op);
+            Dictionary<int, FriendData> groups = GetHandleByIndex(op);
 
 
-            if (!a.ContainsKey(id))
+            if (!groups.ContainsKey(id))
             {
                 return;
             }
-            a[id].CheckAllOK();
+            groups[id].CheckAllOK();
             if (AllChecked(op))
             {
 
@@ -554,22 +554,22 @@ namespace CnVisNetTool
         }
         void UncheckIdAllNG(CnVisOperator op, int id)
         {
-            Dictionary<int, FriendData> a = GetHandleByIndex(op);
-            if (!a.ContainsKey(id))
+            Dictionary<int, FriendData> groups = GetHandleByIndex(op);
+            if (!groups.ContainsKey(id))
             {
                 return;
             }
-            a[id].UncheckAll();
+            groups[id].UncheckAll();
         }
 
         void CheckThisAll(CnVisOperator op)
         {
-            FriendData a = GetFriend(op);
-            if (a == null)
+            FriendData group = GetFriend(op);
+            if (group == null)
             {
                 return;
             }
-            a.CheckAll();
+            group.CheckAll();
             if (AllChecked(op))
             {
 
@@ -580,22 +580,22 @@ namespace CnVisNetTool
         }
         void SetBlobResult(CnVisOperator op, bool isBlob, bool result)
         {
-            FriendData a = GetFriend(op);
-            if (a == null)
+            FriendData group = GetFriend(op);
+            if (group == null)
             {
                 return;
             }
-            a.BlobResult = result;
-            a.IsBlob = isBlob;
+            group.BlobResult = result;
+            group.IsBlob = isBlob;
         }
         void CheckThisAllOK(CnVisOperator op)
         {
-            FriendData a = GetFriend(op);
-            if (a == null)
+            FriendData group = GetFriend(op);
+            if (group == null)
             {
                 return;
             }
-            a.CheckAllOK();
+            group.CheckAllOK();
             if (AllChecked(op))
             {
 
@@ -624,9 +624,9 @@ namespace CnVisNetTool
         }
         public void UncheckAllCIID(int cid, int iid)
         {
-            foreach (KeyValuePair<int, FriendData> a in GetHandleByCIID(cid, iid))
+            foreach (KeyValuePair<int, FriendData> entry in GetHandleByCIID(cid, iid))
             {
-                a.Value.UncheckAll();
+                entry.Value.UncheckAll();
             }
         }
         void UncheckAll(CnVisOperator op)
@@ -635,9 +635,9 @@ namespace CnVisNetTool
             {
                 return;
             }
-            foreach (KeyValuePair<int, FriendData> a in GetHandleByIndex(op))
+            foreach (KeyValuePair<int, FriendData> entry in GetHandleByIndex(op))
             {
-                a.Value.UncheckAll();
+                entry.Value.UncheckAll();
             }
         }
         /// <summary>
@@ -646,26 +646,26 @@ namespace CnVisNetTool
         /// </summary>
         bool AllChecked(CnVisOperator op)
         {
-            Dictionary<int, FriendData> a = GetHandleByIndex(op);
-            int b = GetInspectionID(op);
-            int c = a.Keys.Max();
-            if (b == c)
+            Dictionary<int, FriendData> groups = GetHandleByIndex(op);
+            int inspectionID = GetInspectionID(op);
+            int maxID = groups.Keys.Max();
+            if (inspectionID == maxID)
             {
-                string d = "未确认ID：";
-                foreach (KeyValuePair<int, FriendData> e in a)
+                string pending = "未确认ID：";
+                foreach (KeyValuePair<int, FriendData> entry in groups)
                 {
-                    if (!e.Value.IsChecked())
+                    if (!entry.Value.IsChecked())
                     {
-                        d += e.Key.ToString() + ",";
+                        pending += entry.Key.ToString() + ",";
                     }
                 }
-                op.ShowIOReport(d);
+                op.ShowIOReport(pending);
 
             }
 
-            foreach (KeyValuePair<int, FriendData> a1 in a)
+            foreach (KeyValuePair<int, FriendData> entry in groups)
             {
-                if (!a1.Value.IsChecked())
+                if (!entry.Value.IsChecked())
                 {
                     return false;
                 }
@@ -681,15 +681,15 @@ namespace CnVisNetTool
         /// </summary>
         ulong GetImageIndex(CnVisOperator op)
         {
-            object a = base[op.Ptr, "ImageIndex"];
-            if (a == null)
+            object stored = base[op.Ptr, "ImageIndex"];
+            if (stored == null)
             {
                 base[op.Ptr, "ImageIndex"] = 65532UL;
                 return 65532UL;
             }
-            if (a is ulong)
+            if (stored is ulong)
             {
-                return (ulong)a;
+                return (ulong)stored;
             }
             base[op.Ptr, "ImageIndex"] = 65532UL;
             return 65532UL;
@@ -697,9 +697,9 @@ namespace CnVisNetTool
         }
         string GetHandleKeyRecheck(CnVisOperator op)
         {
-            string a = op.GetCurrentImageIndex().ToString();
-            string b = op.GetCurrentCameraIndex().ToString();
-            return "OCRHANDLE_RECHECK" + b + "_" + a;
+            string imageIndex = op.GetCurrentImageIndex().ToString();
+            string cameraIndex = op.GetCurrentCameraIndex().ToString();
+            return "OCRHANDLE_RECHECK" + cameraIndex + "_" + imageIndex;
         }
         /// <summary>
         /// Requires a rotatable-rectangle ROI (shape code 1). The CNN model is read once per
@@ -708,36 +708,36 @@ namespace CnVisNetTool
         /// </summary>
         public bool Register(nint finder)
         {
-            using (CnVisOperator b = new CnVisOperator(finder))
+            using (CnVisOperator op = new CnVisOperator(finder))
             {
                 try
                 {
-                    if (b.GetROIShape() != 1)
+                    if (op.GetROIShape() != 1)
                     {
                         throw new CnVisXException("ROI类型只能是可旋转矩形");
                     }
-                    string a = (string)b.GetParameter("HandleName");
-                    if (base[a] == null)
+                    string handleName = (string)op.GetParameter("HandleName");
+                    if (base[handleName] == null)
                     {
-                        HOperatorSet.ReadOcrClassCnn(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ocr", (string)b.GetParameter("CNNFilePath")), out HTuple c);
-                        base[a] = c;
+                        HOperatorSet.ReadOcrClassCnn(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ocr", (string)op.GetParameter("CNNFilePath")), out HTuple ocrHandle);
+                        base[handleName] = ocrHandle;
 
 
 
 
                     }
-                    if (base[GetHandleKey(b)] == null)
+                    if (base[GetHandleKey(op)] == null)
                     {
                         // Only initialises the group map when none exists, so operators registered
                         // earlier keep their entries.
-                        ClearAll(b);
+                        ClearAll(op);
                     }
-                    AddThis(b);
-                    SetImageIndex(b, 65532UL);
+                    AddThis(op);
+                    SetImageIndex(op, 65532UL);
                 }
                 catch (CnVisXException e)
                 {
-                    b.ErrorReportRegister("OCR(CNN)", e.GetErrorMessage(), e.GetErrorCode());
+                    op.ErrorReportRegister("OCR(CNN)", e.GetErrorMessage(), e.GetErrorCode());
                     return false;
                 }
             }
@@ -750,31 +750,31 @@ namespace CnVisNetTool
         /// </summary>
         public void Unregister(nint finder)
         {
-            using (CnVisOperator b = new CnVisOperator(finder))
+            using (CnVisOperator op = new CnVisOperator(finder))
             {
                 try
                 {
-                    string a = (string)b.GetParameter("HandleName");
-                    object c = base[a];
+                    string handleName = (string)op.GetParameter("HandleName");
+                    object stored = base[handleName];
 
-                    if (c != null)
+                    if (stored != null)
                     {
-                        if (c is HTuple)
+                        if (stored is HTuple)
                         {
-                            HOperatorSet.ClearOcrClassCnn(c as HTuple);
+                            HOperatorSet.ClearOcrClassCnn(stored as HTuple);
                         }
-                        base[a] = null;
-                        ClearAll(b);
+                        base[handleName] = null;
+                        ClearAll(op);
                     }
-                    if (base[GetHandleKey(b)] != null)
+                    if (base[GetHandleKey(op)] != null)
                     {
-                        ClearAll(b);
+                        ClearAll(op);
                     }
-                    SetImageIndex(b, 65532UL);
+                    SetImageIndex(op, 65532UL);
                 }
                 catch (HOperatorException e)
                 {
-                    b.ErrorReportRegister("OCR(CNN)", e.GetErrorMessage(), e.GetErrorCode());
+                    op.ErrorReportRegister("OCR(CNN)", e.GetErrorMessage(), e.GetErrorCode());
                 }
             }
         }
@@ -789,29 +789,29 @@ namespace CnVisNetTool
         /// </summary>
         public void SendToPLC(CnVisOperator op)
         {
-            Dictionary<int, FriendData> a = GetHandleByIndex(op);
+            Dictionary<int, FriendData> groups = GetHandleByIndex(op);
 
-            short[] b = new short[64];
-            string d = "Send:";
-            for (int c = 0; c < 64; c++)
+            short[] results = new short[64];
+            string report = "Send:";
+            for (int id = 0; id < 64; id++)
             {
-                if (a.ContainsKey(c))
+                if (groups.ContainsKey(id))
                 {
-                    b[c] = Convert.ToInt16(a[c].GetResult() ? 0 : 1);
+                    results[id] = Convert.ToInt16(groups[id].GetResult() ? 0 : 1);
                 }
 
                 else
                 {
-                    b[c] = 0;
+                    results[id] = 0;
                 }
-                d += b[c];
-                if ((c + 1) % 10 == 0)
+                report += results[id];
+                if ((id + 1) % 10 == 0)
                 {
-                    d += ",";
+                    report += ",";
                 }
             }
             _isReceive = true;
-            op.ShowIOReport(d);
+            op.ShowIOReport(report);
         }
 
         /// <summary>
@@ -822,28 +822,28 @@ namespace CnVisNetTool
         {
             try
             {
-                HRegion a = op.RegionFromParameter("BlobRegion");
-                HImage b = op.GetCurrentImage();
-                HTuple c = op.GetParameter("BlobThreshold");
-                HTuple d = op.GetParameter("BlobThresholdMax");
-                HTuple e = op.GetParameter("MinAreaBlob");
-                HRegion f = new HRegion();
-                if (b.CountChannels() == 3)
+                HRegion region = op.RegionFromParameter("BlobRegion");
+                HImage image = op.GetCurrentImage();
+                HTuple threshold = op.GetParameter("BlobThreshold");
+                HTuple thresholdMax = op.GetParameter("BlobThresholdMax");
+                HTuple minArea = op.GetParameter("MinAreaBlob");
+                HRegion segment = new HRegion();
+                if (image.CountChannels() == 3)
                 {
-                    HImage g = b.AccessChannel(1).ReduceDomain(a);
-                    HImage h = b.AccessChannel(2).ReduceDomain(a);
-                    HImage i = b.AccessChannel(3).ReduceDomain(a);
-                    HRegion j = g.Threshold(c, d);
-                    HRegion k = h.Threshold(c, d);
-                    HRegion l = i.Threshold(c, d);
-                    f = j.Union2(k).Union2(l);
+                    HImage channel1 = image.AccessChannel(1).ReduceDomain(region);
+                    HImage channel2 = image.AccessChannel(2).ReduceDomain(region);
+                    HImage channel3 = image.AccessChannel(3).ReduceDomain(region);
+                    HRegion segment1 = channel1.Threshold(threshold, thresholdMax);
+                    HRegion segment2 = channel2.Threshold(threshold, thresholdMax);
+                    HRegion segment3 = channel3.Threshold(threshold, thresholdMax);
+                    segment = segment1.Union2(segment2).Union2(segment3);
                 }
                 else
                 {
-                    f = b.ReduceDomain(a).Threshold(c, d);
+                    segment = image.ReduceDomain(region).Threshold(threshold, thresholdMax);
                 }
-                f = f.SelectShape("area", "and", e.D, 99999999);
-                return !(f.Key == IntPtr.Zero || f.CountObj() == 0 || f.Area == 0);
+                segment = segment.SelectShape("area", "and", minArea.D, 99999999);
+                return !(segment.Key == IntPtr.Zero || segment.CountObj() == 0 || segment.Area == 0);
             }
             catch (CnVisXException e)
             {
@@ -1158,7 +1158,7 @@ namespace CnVisNetTool
                         string color = isOK ? "green" : "red";
                         if (rgSegment.IsInitialized())
                         {
-                            string str1 = (string)op.GetParameter("Words");
+                            string words = (string)op.GetParameter("Words");
                             op.SetROIColor();
                             if ((string)IsDisplay == "显示原图")
                             {
@@ -1175,7 +1175,7 @@ namespace CnVisNetTool
                             }
                             // The read text is placed below the ROI, at twice its half-height
                             // under the centre.
-                            op.WriteString(Convert.ToInt32(row + length2 * 2), Convert.ToInt32(column), str1);
+                            op.WriteString(Convert.ToInt32(row + length2 * 2), Convert.ToInt32(column), words);
                         }
                         else
                         {
@@ -1198,24 +1198,24 @@ namespace CnVisNetTool
         /// </summary>
         HRegion ThresholdColor(HImage img, HTuple max, HTuple min)
         {
-            HRegion a = new HRegion();
+            HRegion region = new HRegion();
             if (img.CountChannels() == 3)
             {
-                HImage a1 = img.AccessChannel(1);
-                HImage a2 = img.AccessChannel(2);
-                HImage a3 = img.AccessChannel(3);
-                HRegion rgS = a1.Threshold(min, max);
-                HRegion rgS2 = a2.Threshold(min, max);
-                HRegion rgS3 = a3.Threshold(min, max);
+                HImage channel1 = img.AccessChannel(1);
+                HImage channel2 = img.AccessChannel(2);
+                HImage channel3 = img.AccessChannel(3);
+                HRegion rgS = channel1.Threshold(min, max);
+                HRegion rgS2 = channel2.Threshold(min, max);
+                HRegion rgS3 = channel3.Threshold(min, max);
 
-                a = rgS.Union2(rgS2).Union2(rgS3);
+                region = rgS.Union2(rgS2).Union2(rgS3);
             }
 
             else
             {
-                a = img.Threshold(min, max);
+                region = img.Threshold(min, max);
             }
-            return a;
+            return region;
         }
         /// <summary>
         /// One OCR attempt at an extra rotation of deg degrees. It writes Words, Classes, Scores,
@@ -1267,7 +1267,7 @@ namespace CnVisNetTool
                     }
                     rgOcrRegion.SmallestRectangle2(out var row, out var column, out var phi, out var length1, out var length2);
 
-                    HRegion a = new HRegion();
+                    HRegion square = new HRegion();
 
 
 
@@ -1275,9 +1275,9 @@ namespace CnVisNetTool
                     // A square crop whose side is the ROI's longer side, so that rotating the ROI
                     // about its centre stays inside the crop. The ROI is then shifted into crop
                     // coordinates.
-                    HTuple length1a = length1 > length2 ? length1 : length2;
-                    a.GenRectangle2(row, column, phi, length1a, length1a);
-                    a.SmallestRectangle1(out var row1, out var column1, out var row2, out var column2);
+                    HTuple side = length1 > length2 ? length1 : length2;
+                    square.GenRectangle2(row, column, phi, side, side);
+                    square.SmallestRectangle1(out var row1, out var column1, out var row2, out var column2);
 
                     imgSrc = imgSrc.CropRectangle1(row1, column1, row2, column2);
                     oriImg = oriImg.CropRectangle1(row1, column1, row2, column2);
@@ -1297,25 +1297,25 @@ namespace CnVisNetTool
                     }
                     // The ROI centre and angle are moved by the model pose when one is given. If
                     // that fails, the raw ROI pose is used.
-                    op.GetROIProperty2(out double row1a, out double column1a, out double rad1, out double length11, out double length22);
+                    op.GetROIProperty2(out double centerRow, out double centerColumn, out double centerAngle, out _, out _);
                     try
                     {
-                        double y0 = (double)op.GetParameter("ModelRow").TupleReal();
-                        double x0 = (double)op.GetParameter("ModelColumn").TupleReal();
-                        double deg0 = (double)op.GetParameter("ModelAngle").TupleReal();
-                        op.Trans(y0, x0, deg0, ref row1a, ref column1a, ref rad1);
+                        double modelRow = (double)op.GetParameter("ModelRow").TupleReal();
+                        double modelColumn = (double)op.GetParameter("ModelColumn").TupleReal();
+                        double modelAngle = (double)op.GetParameter("ModelAngle").TupleReal();
+                        op.Trans(modelRow, modelColumn, modelAngle, ref centerRow, ref centerColumn, ref centerAngle);
                     }
                     catch (Exception)
                     {
 
                     }
-                    double rad2 = (double)((HTuple)rad1 + new HTuple(deg).TupleRad());
+                    double angle = (double)((HTuple)centerAngle + new HTuple(deg).TupleRad());
                     HHomMat2D trans = new HHomMat2D();
                     trans.HomMat2dIdentity();
 
                     // The rotation centre is expressed in crop coordinates, which is why row1 and
                     // column1 are subtracted.
-                    trans = trans.HomMat2dRotate(rad2, row1a - row1, column1a - column1);
+                    trans = trans.HomMat2dRotate(angle, centerRow - row1, centerColumn - column1);
                     HImage roatImage = trans.AffineTransImage(imgSrc, "constant", "false");
                     HRegion roatROI = trans.AffineTransRegion(rgOcrRegion, "false");
 
@@ -1446,36 +1446,36 @@ namespace CnVisNetTool
                     HTuple processRegionType = op.GetParameter("ProcessRegionType");
                     // In ROI mode, the whole rotated ROI stays as a single region and is
                     // classified as one character.
-                    HRegion rgRegion0 = roatROI;
-                    HRegion rgRegion1 = new HRegion();
-                    HRegion rgRegion11 = new HRegion();
+                    HRegion rgCharacters = roatROI;
+                    HRegion rgDisplay = new HRegion();
+                    HRegion rgFirst = new HRegion();
 
                     if ((string)processRegionType == op.R("阈值"))
                     {
                         HTuple thresholdWidth = op.GetParameter("ThresholdWidth");
                         HTuple thresholdHeight = op.GetParameter("ThresholdHeight");
-                        var a0 = thresholdWidth.TupleMax2(thresholdHeight);
+                        var filterSize = thresholdWidth.TupleMax2(thresholdHeight);
                         // The domain is widened by the larger filter size plus 10, so the mean
                         // filter has valid neighbours at the ROI border.
-                        HImage th11 = roatImage0.ExpandDomainGray((int)a0 + 10);
-                        th11 = th11.MeanImage((int)thresholdWidth, (int)thresholdHeight);
-                        rgRegion0 = roatImage0.DynThreshold(th11, op.GetParameter("Offset"), "dark");
+                        HImage meanImage = roatImage0.ExpandDomainGray((int)filterSize + 10);
+                        meanImage = meanImage.MeanImage((int)thresholdWidth, (int)thresholdHeight);
+                        rgCharacters = roatImage0.DynThreshold(meanImage, op.GetParameter("Offset"), "dark");
                         // Both sizes positive dilate, both negative erode. Mixed signs or zeros
                         // leave the region unchanged.
                         if (dilationWidthSeg > 0 && dilationHeightSeg > 0)
                         {
-                            rgRegion0 = rgRegion0.DilationRectangle1(dilationWidthSeg, dilationHeightSeg);
+                            rgCharacters = rgCharacters.DilationRectangle1(dilationWidthSeg, dilationHeightSeg);
                         }
                         else if (dilationWidthSeg < 0 && dilationHeightSeg < 0)
                         {
-                            rgRegion0 = rgRegion0.ErosionRectangle1(-dilationWidthSeg, -dilationHeightSeg);
+                            rgCharacters = rgCharacters.ErosionRectangle1(-dilationWidthSeg, -dilationHeightSeg);
                         }
 
 
-                        rgRegion0 = rgRegion0.Connection();
+                        rgCharacters = rgCharacters.Connection();
 
 
-                        rgRegion0 = rgRegion0.SelectShape(new HTuple("area"), new HTuple("and"), op.GetParameter("AreaMin"), op.GetParameter("AreaMax"));
+                        rgCharacters = rgCharacters.SelectShape(new HTuple("area"), new HTuple("and"), op.GetParameter("AreaMin"), op.GetParameter("AreaMax"));
 
 
 
@@ -1483,29 +1483,29 @@ namespace CnVisNetTool
 
                         // Keeps the pixel-level blobs, so they can be clipped to the final
                         // character slices for display.
-                        rgRegion1 = rgRegion0.Clone();
+                        rgDisplay = rgCharacters.Clone();
 
-                        rgRegion0 = rgRegion0.ShapeTrans("rectangle1");
-                        rgRegion0 = rgRegion0.SelectShape(new HTuple("height"), new HTuple("and"), op.GetParameter("HeightMin"), op.GetParameter("HeightMax"));
+                        rgCharacters = rgCharacters.ShapeTrans("rectangle1");
+                        rgCharacters = rgCharacters.SelectShape(new HTuple("height"), new HTuple("and"), op.GetParameter("HeightMin"), op.GetParameter("HeightMax"));
 
-                        rgRegion0 = SelecWidthShape(rgRegion0, (double)op.GetParameter("Width"), (double)op.GetParameter("EdgeOffset"));
+                        rgCharacters = SelecWidthShape(rgCharacters, (double)op.GetParameter("Width"), (double)op.GetParameter("EdgeOffset"));
 
 
                         // Characters are ordered left to right, so the concatenated string matches
                         // the reading order.
-                        rgRegion0 = rgRegion0.SortRegion("character", "true", "row");
-                        rgRegion1 = rgRegion1.Intersection(rgRegion0.Union1());
-                        rgRegion11 = rgRegion1.Clone();
+                        rgCharacters = rgCharacters.SortRegion("character", "true", "row");
+                        rgDisplay = rgDisplay.Intersection(rgCharacters.Union1());
+                        rgFirst = rgDisplay.Clone();
                         // FirstRegion stays in rotated crop coordinates, while DisplayRegion is
                         // turned back to the unrotated crop.
-                        rgRegion1 = trans.HomMat2dInvert().AffineTransRegion(rgRegion1, "false");
+                        rgDisplay = trans.HomMat2dInvert().AffineTransRegion(rgDisplay, "false");
 
                     }
 
 
-                    int num = rgRegion0.CountObj();
-                    HTuple c = new HTuple();
-                    HTuple d = new HTuple();
+                    int num = rgCharacters.CountObj();
+                    HTuple scores = new HTuple();
+                    HTuple classes = new HTuple();
                     HTuple ocrString = "";
                     HRegion segmentRegion = new HRegion();
                     segmentRegion.GenEmptyRegion();
@@ -1514,11 +1514,11 @@ namespace CnVisNetTool
                     if ((string)op.GetParameter("ScaleMax") == op.R("是"))
                     {
                         roatImage = roatImage.PaintRegion(regionIntersection, 255, "fill");
-                        roatImage = roatImage.PaintRegion(rgRegion11, 0, "fill");
+                        roatImage = roatImage.PaintRegion(rgFirst, 0, "fill");
                     }
                     for (int i = 0; i < num; i++)
                     {
-                        HRegion rg = rgRegion0.SelectObj(i + 1);
+                        HRegion rg = rgCharacters.SelectObj(i + 1);
                         if (dilationWidth > 0 && dilationHeight > 0)
                         {
                             rg = rg.DilationRectangle1(dilationWidth, dilationHeight);
@@ -1531,12 +1531,12 @@ namespace CnVisNetTool
                         segmentRegion = segmentRegion.ConcatObj(rg);
                         // Each character is classified alone, with only the best class. The
                         // classes are concatenated into one string.
-                        HOperatorSet.DoOcrSingleClassCnn(rg, roatImage, ocrHandle, 1, out HTuple cs, out HTuple ds);
-                        d.Append(cs);
+                        HOperatorSet.DoOcrSingleClassCnn(rg, roatImage, ocrHandle, 1, out HTuple characterClass, out HTuple confidence);
+                        classes.Append(characterClass);
 
 
-                        c.Append(ds);
-                        ocrString = ocrString + cs;
+                        scores.Append(confidence);
+                        ocrString = ocrString + characterClass;
 
                     }
 
@@ -1545,41 +1545,41 @@ namespace CnVisNetTool
                     // Moves the results from crop coordinates back to full-image coordinates.
                     segmentRegion = segmentRegion.MoveRegion(row1, column1);
 
-                    rgRegion1 = rgRegion1.MoveRegion(row1, column1);
-                    rgRegion11 = rgRegion11.MoveRegion(row1, column1);
-                    HTuple ocrString1 = op.GetParameter("InputWord");
-                    HTuple ocrInputString = "";
-                    if (ocrString1.Type == HTupleType.INTEGER || ocrString1.Type == HTupleType.LONG)
+                    rgDisplay = rgDisplay.MoveRegion(row1, column1);
+                    rgFirst = rgFirst.MoveRegion(row1, column1);
+                    HTuple inputWord = op.GetParameter("InputWord");
+                    HTuple inputWords = "";
+                    if (inputWord.Type == HTupleType.INTEGER || inputWord.Type == HTupleType.LONG)
                     {
-                        ocrInputString = ocrString1.TupleString("d");
+                        inputWords = inputWord.TupleString("d");
                     }
-                    else if (ocrString1.Type == HTupleType.DOUBLE)
+                    else if (inputWord.Type == HTupleType.DOUBLE)
                     {
-                        ocrInputString = ocrString1.TupleString("f");
+                        inputWords = inputWord.TupleString("f");
 
 
                     }
                     else
                     {
-                        ocrInputString = ocrString1;
+                        inputWords = inputWord;
                     }
-                    int inputWordCount = ocrInputString.Length;
+                    int inputWordCount = inputWords.Length;
                     bool hasInputWord = false;
                     // Passes when any element of InputWord equals the whole read string exactly. A
                     // partial match does not count.
-                    for (int a1 = 0; a1 < inputWordCount; a1++)
+                    for (int i = 0; i < inputWordCount; i++)
                     {
-                        if (ocrInputString[a1].S == (string)ocrString)
+                        if (inputWords[i].S == (string)ocrString)
                         {
                             hasInputWord = true;
                             break;
                         }
                     }
                     bool isColorAND = colorRelation == op.R("与");
-                    bool colorSuccess1 = true;
+                    bool colorCondition = true;
                     if (isColorAND)
                     {
-                        colorSuccess1 = colorSuccess;
+                        colorCondition = colorSuccess;
                     }
                     HTuple otherCondition = op.GetParameter("OtherCondition");
                     // An empty OtherCondition counts as satisfied. Otherwise any non-zero value
@@ -1590,7 +1590,7 @@ namespace CnVisNetTool
 
 
 
-                    bool finalOK = hasInputWord && colorSuccess1 && otherOK;
+                    bool finalOK = hasInputWord && colorCondition && otherOK;
 
 
 
@@ -1600,8 +1600,8 @@ namespace CnVisNetTool
                     op.SetParameter("IsOK", finalOK ? 1 : 0);
                     op.SetParameter("IsNG", finalOK ? 0 : 1);
 
-                    op.SetParameter("Classes", d);
-                    op.SetParameter("Scores", c);
+                    op.SetParameter("Classes", classes);
+                    op.SetParameter("Scores", scores);
                     op.SetParameter("Words", ocrString);
                     op.SetParameterObj("SegmentRegion", segmentRegion);
                     // The processed image is kept only outside production runs, and only when
@@ -1617,8 +1617,8 @@ namespace CnVisNetTool
                             op.ClearParameterObj("SegmentImage");
                         }
                     }
-                    op.SetParameterObj("FirstRegion", rgRegion11);
-                    op.SetParameterObj("DisplayRegion", rgRegion1);
+                    op.SetParameterObj("FirstRegion", rgFirst);
+                    op.SetParameterObj("DisplayRegion", rgDisplay);
 
 
                     return finalOK;
